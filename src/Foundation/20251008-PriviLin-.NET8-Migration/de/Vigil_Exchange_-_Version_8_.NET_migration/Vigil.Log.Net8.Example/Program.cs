@@ -1,5 +1,4 @@
 using System;
-using Vigil.Log;
 
 namespace Vigil.Log.Example
 {

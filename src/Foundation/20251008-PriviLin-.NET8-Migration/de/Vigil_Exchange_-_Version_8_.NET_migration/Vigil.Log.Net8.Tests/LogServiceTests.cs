@@ -117,10 +117,11 @@ namespace Vigil.Log.Tests
             LogService.ChangeRollingFileAppenderPath(folder);
             logger.Info("after the move");
 
+            string file = RollingFile().File;
             Assert.True(Directory.Exists(folder));
-            Assert.Equal(folder, Path.GetDirectoryName(RollingFile().File));
-            Assert.Matches(@"^vigil\.log\.\d{8}$", Path.GetFileName(RollingFile().File));
-            using (StreamReader reader = new StreamReader(new FileStream(RollingFile().File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            Assert.Equal(folder, Path.GetDirectoryName(file));
+            Assert.Matches(@"^vigil\.log\.\d{8}$", Path.GetFileName(file));
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 Assert.Contains("after the move", reader.ReadToEnd());
             }
